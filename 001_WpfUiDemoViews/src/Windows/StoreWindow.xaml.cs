@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Common;
+using Wpf.Ui.Demo.ViewModels;
+using Wpf.Ui.Demo.Views.Pages;
 
 namespace Wpf.Ui.Demo.Views.Windows
 {
@@ -13,6 +15,7 @@ namespace Wpf.Ui.Demo.Views.Windows
     {
       // Builds the XAML layout; RootNavigation and RootFrame stay null until this runs.
       InitializeComponent();
+      RootFrame.Navigate(new Dashboard(new DashboardViewModel()));
     }
     }
 }

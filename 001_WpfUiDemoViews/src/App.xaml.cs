@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Wpf.Ui.Demo;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,5 @@
+namespace Wpf.Ui.Demo.ViewModels;
+
+public class DashboardViewModel
+{
+}
