@@ -42,7 +42,7 @@ public static class GlobalVar
     public static bool InDownload = false;
     public static bool MainDirectoryExist = false;
 
-    // Ограничение скорости (байт/с) для каждого пункта ComboBoxSpeed; 0 — «Макс.», без ограничения
+    // Ограничение скорости (байт/с) для каждого пункта ComboBoxSpeed; пункт 0 — «Макс.», без ограничения
     public static readonly long[] SpeedValues =
     {
         long.MaxValue,
