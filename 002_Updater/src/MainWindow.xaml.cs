@@ -19,7 +19,7 @@ namespace Updater
         #region Public vars
         public static string LauncherPath = Directory.GetParent(Environment.CurrentDirectory).ToString();
         public string LauncherExePath = Directory.GetParent(Environment.CurrentDirectory).ToString() + "\\Аэросим.exe";
-        private string LauncherHashPath = LauncherPath + "\\Hash.json";
+        private string LauncherHashPath = LauncherPath + "\\LauncherHash.json";
         private string  LauncherURLHash = "https://updates.example/LauncherUrl/Current/Hash.json";
         private readonly string GameUrl = @"https://updates.example/LauncherUrl/Current";
 
@@ -138,7 +138,7 @@ namespace Updater
         private static dynamic OneHashGenerator(string fullpath, string relativepath)
         {
             List<FileHash> fileHashes = new List<FileHash>(); // Создали объект для сериализации в хеш-файл сверки
-            int size = fullpath.Length;
+            long size = new FileInfo(fullpath).Length;
             fileHashes.Add(new FileHash() { Path = relativepath, Hash = GenerateHash(fullpath), Size = size });
             var jsonString = JsonConvert.SerializeObject(new { FileHashes = fileHashes }, Formatting.Indented);// Сериализуем данные в объект файла-хеша
             JObject jsonObject = JObject.Parse(jsonString); // Перемещаем данные в JObject
@@ -277,9 +277,11 @@ namespace Updater
                         {
                             serverHashesList.Add(item);
                         }
+                        FilesTotalLengthDouble = 0; // общий объём считаем по файлам сервера
                         for (int i = 0; i < serverHashesList.Count; i++)
                         {
                             AllFiles.Add(serverHashesList[i].Path);
+                            FilesTotalLengthDouble += serverHashesList[i].Size;
                         }
                         for (int i = 0; i < serverHashesList.Count; i++)
                         {
@@ -357,7 +359,10 @@ namespace Updater
                         }
 
                     }
-                    FilesUpdated++;
+                    if (!FileIsDownloaded)
+                    {
+                        throw new Exception("Не удалось загрузить все файлы лаунчера. \n\nПопробуйте позже.");
+                    }
                     this.Dispatcher.Invoke(() => //UI ops
                     {
                         labelProgressFiles.Content = "Загружено " + FilesUpdated.ToString() + "/" + FilesOnServer.ToString();
@@ -459,6 +464,8 @@ namespace Updater
                 fStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 dLength = fStream.Length;
                 this.overwrite = overwrite;
+                dlTimer.Elapsed -= DlTimer_Elapsed;
+                dsTimer.Elapsed -= DsTimer_Elapsed;
                 dlTimer.Elapsed += DlTimer_Elapsed;
                 dsTimer.Elapsed += DsTimer_Elapsed;
                 return download();
@@ -482,6 +489,7 @@ namespace Updater
             req = (HttpWebRequest)WebRequest.Create(uri);
             if (dLength > 0 && !overwrite) req.AddRange(dLength);
             isDownloading = true;
+            using (fStream)
             using (res = (HttpWebResponse)await req.GetResponseAsync())
             {
                 fLength = res.ContentLength + dLength;

@@ -412,6 +412,9 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
         GlobalVar.FilesToUpdate = 0;
         GlobalVar.FilesMissed = 0;
         GlobalVar.FilesIsOk = 0;
+        GlobalVar.FilesTotalLengthDouble = 0;
+        GlobalVar.UpdateFilesTotalLengthDouble = 0;
+        GlobalVar.MissedFilesTotalLengthDouble = 0;
         try
         {
             // Скачиваем JSON-манифест с сервера
@@ -657,6 +660,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
         catch (Exception ex)
         {
             MessageBox.Show("Failed to launch game: " + ex.Message, "Error");
+            return;
         }
         Properties.Settings.Default.Counter_GameLaunch = Properties.Settings.Default.Counter_GameLaunch + 1;
         SaveSettings();
@@ -666,7 +670,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
     private void ButtonPlay_Click(object sender, RoutedEventArgs e)
     {
         UpdateLocalFileListFromServer();
-        if (GlobalVar.FilesMissed > 0)
+        if (GlobalVar.FilesMissed > 0 || GlobalVar.FilesToUpdate > 0)
         {
             MessageBox.Show("Файлы повреждены, либо отсутствуют");
         }
@@ -1007,12 +1011,13 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
         }
         catch
         {
-            // Если что-то пошло не так (WebClient бросил исключение): просто оставляем флаг
-            // initializationStarted = false, чтобы Монитор мог попытаться снова.
+            // Если что-то пошло не так (WebClient бросил исключение): передаём ошибку Монитору,
+            // он сбросит флаг _initializationStarted и попытается снова.
             Application.Current.Dispatcher.Invoke(() =>
             {
                 labelInfoForUser.Content = "Отсутствует соединение с сервером, попробуйте позже";
             });
+            throw;
         }
     }
 
@@ -1135,7 +1140,10 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                         if (!ok)
                         {
                             MessageBox.Show($"Не удалось скачать: {file.Path}");
-                            break;
+                            IsDownloading = false;
+                            MainButton.Content = "Загрузить";
+                            CanPlayCallback?.Invoke(false);
+                            return;
                         }
                     }
                 }
@@ -1448,7 +1456,16 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
             return;
         }
 
-        HashManifest manifest = await LoadMyManifestAsync(GlobalVar.UrlFileHashes);
+        HashManifest manifest;
+        try
+        {
+            manifest = await LoadMyManifestAsync(GlobalVar.UrlFileHashes);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Ошибка при получении обновления с сервера: " + ex.Message, "Error");
+            return;
+        }
 
         if ((Properties.Settings.Default.GameDirectory != ""
                 ||
@@ -1463,7 +1480,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
             await _downloadTask;
 
             // После окончания загрузки оба файла могут быть готовы для запуска
-            CanPlay(true);
+            CanPlay(Properties.Settings.Default.CanPlayGame);
             return;
         }
         else
@@ -1508,7 +1525,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                     await _downloadTask;
 
                     // После окончания загрузки оба файла могут быть готовы для запуска
-                    CanPlay(true);
+                    CanPlay(Properties.Settings.Default.CanPlayGame);
 
                 }
                 else
