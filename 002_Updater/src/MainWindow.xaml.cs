@@ -206,7 +206,6 @@ namespace Updater
                 }
                 long lenghtFile = new FileInfo(file).Length;
                 fileHashes.Add(new FileHash() { Path = relativeName, Hash = GenerateHash(file), Size = lenghtFile });
-                FilesTotalLengthDouble += lenghtFile;
             }
             var jsonString = JsonConvert.SerializeObject(new { NumFiles = fileHashes.Count, FileHashes = fileHashes }, Formatting.Indented); // передаём данные с хеша в json
 
@@ -277,7 +276,6 @@ namespace Updater
                         {
                             serverHashesList.Add(item);
                         }
-                        FilesTotalLengthDouble = 0; // общий объём считаем по файлам сервера
                         for (int i = 0; i < serverHashesList.Count; i++)
                         {
                             AllFiles.Add(serverHashesList[i].Path);
