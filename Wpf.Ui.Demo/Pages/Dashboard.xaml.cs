@@ -30,7 +30,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
     private readonly string LatestVersion;
     private CancellationTokenSource _cts;
 
-    // Флаги состояния (оставляем, как у вас)
+    // Флаги состояния
     public bool OnlinePreviousState = false;
     public bool WeAreConnectedToServer = false;
 
@@ -427,13 +427,10 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                     serverStatus.Content = "подключено";
                     serverStatus.Foreground = Brushes.Green;
                 });
-                // Получаем данные из ответа
-                dynamic serverFileHashes = JsonConvert.DeserializeObject<FileHash>(fileHashesJson);
                 // Получаем FileHashes и NumFiles из ответа
                 JObject json = JObject.Parse(fileHashesJson);
 
-                List<FileHash> fileHashesList = json["FileHashes"].ToObject<List<FileHash>>();
-                serverFileHashes = fileHashesList;
+                List<FileHash> serverFileHashes = json["FileHashes"].ToObject<List<FileHash>>();
 
                 int numFiles = (int)json["NumFiles"];
 
@@ -442,7 +439,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                 // Вычисляем общий размер всех файлов
                 foreach (var serverFileHash in serverFileHashes)
                 {
-                    GlobalVar.FilesTotalLengthDouble += serverFileHash.Size;
+                    GlobalVar.FilesTotalLengthDouble += serverFileHash.Size.Value;
                 }
 
                 if (serverFileHashes == null || numFiles == 0)
@@ -450,31 +447,26 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                     throw new ArgumentException("При проверке обновления произошла ошибка на сервере. \n\nПопробуйте позже.");
                 }
 
-                // Вместо serverFileHashes используем FileHashes
-                var serverFiles = serverFileHashes;
-                var serverNumFiles = numFiles;
                 if (!File.Exists(GlobalVar.SimHashesFilePath))
                 {
                     var json2 = new
                     {
-                        NumFiles = serverFiles.Count,
-                        FileHashes = serverFiles
+                        NumFiles = serverFileHashes.Count,
+                        FileHashes = serverFileHashes
                     };
 
                     string json3 = JsonConvert.SerializeObject(json2, Formatting.Indented);
                     File.WriteAllText(GlobalVar.SimHashesFilePath, json3);
                 }
 
-                // Читаем ваш локальный JSON-файл с хэшами
+                // Читаем локальный JSON-файл с хэшами
                 string localJson = File.ReadAllText(GlobalVar.SimHashesFilePath);
-                dynamic localFileHashes = JsonConvert.DeserializeObject<FileHash>(localJson);
                 // Получаем FileHashes и NumFiles из ответа
                 JObject jsonLocal = JObject.Parse(localJson);
 
                 var localFileHashesList = jsonLocal["FileHashes"].ToObject<List<FileHash>>();
                 int localNumFiles = (int)jsonLocal["NumFiles"];
 
-                localFileHashes = localFileHashesList;
                 GlobalVar.FilesLocal = localNumFiles;
                 GlobalVar.FilesMissed = GlobalVar.FilesOnServer - GlobalVar.FilesLocal;
 
@@ -485,14 +477,14 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                 GlobalVar.FilesToUpdate = 0;
                 GlobalVar.NeedToUpdateGame = false;
                 GlobalVar.NeedToDownloadGame = false;
-                var fileNamesToSkip = new List<string>();
+                var localHashesList = new List<string>();
 
                 HashServer.Clear();
                 foreach (var file in localFileHashesList)
                 {
-                    fileNamesToSkip.Add(file.Hash);
+                    localHashesList.Add(file.Hash);
                 }
-                foreach (var file in fileHashesList)
+                foreach (var file in serverFileHashes)
                 {
                     HashServer.Add(file); 
                 }
@@ -686,22 +678,16 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
 
     private async Task OnGridLoadedAsync()
     {
-        // ---------------
-        // 5.1 Восстановить UI-состояние из Settings
-        // ---------------
+        // Восстановить UI-состояние из Settings
         ComboBoxSpeed.SelectedIndex = Properties.Settings.Default.ComboBoxSelectionIndex;
 
-        // ---------------
-        // 5.2 Очистка конкретных флагов
-        // ---------------
+        // Очистка конкретных флагов
         WeCanEnablePlayButton = false;
         WeCanEnableMainButton = false;
         _initializationStarted = false;
         _initializationSucceeded = false;
 
-        // ---------------
-        // 5.3 Показать начальное состояние “ждите”
-        // ---------------
+        // Показать начальное состояние “ждите”
         MainButton.IsEnabled = false;
         ButtonPlay.IsEnabled = false;
         CurrentProcessBar.Visibility = Visibility.Hidden;
@@ -711,9 +697,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
         // Дадим UI обновиться немедленно
         await this.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
-        // ---------------
-        // 5.4 Создать CancellationTokenSource и отдать фоновый мониторинг
-        // ---------------
+        // Создать CancellationTokenSource и отдать фоновый мониторинг
         _cts = new CancellationTokenSource();
 
         // Первая проверка: есть ли связь с сервером? (без захвата локальных настроек)
@@ -834,8 +818,8 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
                 }
                 if (ButtonPlay.Visibility != Visibility.Visible)
                 {
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
-                          ButtonPlay.Visibility = Visibility.Visible));
+                    Application.Current.Dispatcher.Invoke(() =>
+                          ButtonPlay.Visibility = Visibility.Visible);
                 }
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -1160,8 +1144,8 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
 
         // ──────────
         // DownloadFileAsync:
-        // - если Size < X: просто скачиваем весь файл
-        // - если Size ≥ X: проверяем локальный файл по “BlockHashes”, докачиваем только изменённые блоки
+        // - если Size < 2 МБ: просто скачиваем весь файл
+        // - если Size ≥ 2 МБ: проверяем локальный файл по “BlockHashes”, докачиваем только изменённые блоки
         // ──────────
         private async Task<bool> DownloadFileAsync(FileHashEntry entry, string baseUrl)
         {
@@ -1264,7 +1248,7 @@ public partial class Dashboard : Wpf.Ui.Controls.UiPage, INavigableView<Dashboar
         }
 
         // ──────────
-        // CopyWithLimitAsync — переписываем код извлечения данных
+        // CopyWithLimitAsync — копирование данных
         // с учётом «на паузу» и «скорости = _speedLimit»
         // ──────────
         private async Task CopyWithLimitAsync(Stream src, Stream dst)
