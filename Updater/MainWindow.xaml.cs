@@ -18,10 +18,10 @@ namespace Updater
     {
         #region Public vars
         public static string LauncherPath = Directory.GetParent(Environment.CurrentDirectory).ToString();
-        public string LauncherExePath = Directory.GetParent(Environment.CurrentDirectory).ToString() + "\\Аэросим.exe";
+        public string LauncherExePath = LauncherPath + "\\Аэросим.exe";
         private string LauncherHashPath = LauncherPath + "\\LauncherHash.json";
         private string  LauncherURLHash = "https://updates.example/LauncherUrl/Current/Hash.json";
-        private readonly string GameUrl = @"https://updates.example/LauncherUrl/Current";
+        private readonly string LauncherUrl = @"https://updates.example/LauncherUrl/Current";
 
         private static string bytesInString;
 
@@ -102,23 +102,13 @@ namespace Updater
                 File.WriteAllText(LauncherHashPath, jsonString);
                 FilesLocal = hashHolder.NumFiles;//присваиваем новосозданную версию(пустую)
             }
-
-
-            else
-            {
-                Application.Current.Dispatcher.Invoke((Action)delegate
-                {
-                });
-            }
         }
         private object GetLocalHashList() // Получение хеша в json
         {
             string fileLocalHashContent = File.ReadAllText(LauncherHashPath); //Считываем локальный deserializeContent
-            object deserializeLocalContent = JsonConvert.DeserializeObject<FileHash>(fileLocalHashContent); // Сохраняем как объект — всё содержимое файла целиком (все данные в фигурных скобках в файле).
             JObject jsonObjectLocalHashes = JObject.Parse(fileLocalHashContent); // Получаем json в JObject
             var fileLocalHashes = jsonObjectLocalHashes["FileHashes"].ToObject<List<FileHash>>(); // Получаем JObject в нужный нам список
             int fileCountLocalHashes = (int)jsonObjectLocalHashes["NumFiles"];
-            deserializeLocalContent = fileLocalHashes;//сохраняем
             FilesLocal = fileCountLocalHashes;//сохраняем количество локальных файлов
             return fileLocalHashes;
         }
@@ -140,32 +130,19 @@ namespace Updater
             List<FileHash> fileHashes = new List<FileHash>(); // Создали объект для сериализации в хеш-файл сверки
             long size = new FileInfo(fullpath).Length;
             fileHashes.Add(new FileHash() { Path = relativepath, Hash = GenerateHash(fullpath), Size = size });
-            var jsonString = JsonConvert.SerializeObject(new { FileHashes = fileHashes }, Formatting.Indented);// Сериализуем данные в объект файла-хеша
-            JObject jsonObject = JObject.Parse(jsonString); // Перемещаем данные в JObject
-            var hashFilesOne = jsonObject["FileHashes"].ToObject<List<FileHash>>();// Конфертим в List
-            return hashFilesOne;
+            return fileHashes;
         }
         public static string GenerateHash(string filePath)//генератор хеша
         {
             try
             {
                 using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
-                using (var reader = new StreamReader(fileStream))
                 {
-                    string result = string.Empty;
-                    long lenghtFile = new FileInfo(filePath).Length;
-                    FileInfo thisFile = new FileInfo(filePath);
-                    result =  lenghtFile.ToString();
+                    long fileLength = new FileInfo(filePath).Length;
+                    string result = fileLength.ToString();
                     using (var sha512 = SHA512.Create())
                     {
                         var hashBytes = sha512.ComputeHash(Encoding.UTF8.GetBytes(result));
-
-                        sha512.Dispose();
-                        sha512.Dispose();
-                        fileStream.Dispose();
-
-
-
                         return BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
 
                     }
@@ -189,34 +166,33 @@ namespace Updater
         }
         private static void AllHashGenerator(string path) //Генерация мажорного хеш-файла
         {
-            string endLocalFollder = path;  // задаём путь
             List<FileHash> fileHashes = new List<FileHash>();
-            var files = Directory.GetFiles(endLocalFollder, "*", SearchOption.AllDirectories);
+            var files = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
             //перебираем файлы и кладём в хеш
             foreach (string file in files)
             {
                 if (file.EndsWith("LauncherHash.json") || file.EndsWith("LauncherVersion.json") || file.EndsWith("version.json") || file.EndsWith("file_hashes.json"))
                     continue;
 
-                string relativeName = GetRelativePath(file, endLocalFollder); // путь скомлектован с проверочного окна
+                string relativeName = GetRelativePath(file, path); // путь скомлектован с проверочного окна
                 // Пропускаем скачивание Game/
                 if (relativeName.StartsWith("Game/") || relativeName.Contains("/Game/"))
                 {
                     continue;
                 }
-                long lenghtFile = new FileInfo(file).Length;
-                fileHashes.Add(new FileHash() { Path = relativeName, Hash = GenerateHash(file), Size = lenghtFile });
+                long fileLength = new FileInfo(file).Length;
+                fileHashes.Add(new FileHash() { Path = relativeName, Hash = GenerateHash(file), Size = fileLength });
             }
             var jsonString = JsonConvert.SerializeObject(new { NumFiles = fileHashes.Count, FileHashes = fileHashes }, Formatting.Indented); // передаём данные с хеша в json
 
-            string directory = Path.Combine(endLocalFollder, "LauncherHash.json");
+            string jsonPath = Path.Combine(path, "LauncherHash.json");
 
-            File.WriteAllText(directory, jsonString); //пишем в хеш
+            File.WriteAllText(jsonPath, jsonString); //пишем в хеш
         }
 
         private void UpdateLocalFileListFromServer()
         {
-            Application.Current.Dispatcher.Invoke((Action)delegate
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 LabelCurrentProcess.Content = "Проверка обновлений";
             });
@@ -229,33 +205,24 @@ namespace Updater
                 {
                     client.Encoding = Encoding.UTF8;
                     string data = client.DownloadString(LauncherURLHash);// получаем хеш-файл в строку
-                    dynamic deserializeCurrentHashVersion = JsonConvert.DeserializeObject<FileHash>(data); //Преобразуем строку
                     JObject jsonObjectCurrentHashVersion = JObject.Parse(data); // Перемещаем данные в JObject
                     var filesCurrentHashVersion = jsonObjectCurrentHashVersion["FileHashes"].ToObject<List<FileHash>>();
-                    deserializeCurrentHashVersion = filesCurrentHashVersion;
                     int fileCountCurrentServerHash = (int)jsonObjectCurrentHashVersion["NumFiles"]; // Берём количество файлов
                     FilesOnServer = fileCountCurrentServerHash;
                     labelProgressFiles.Content = "Загружено " + FilesUpdated.ToString() + "/" + FilesOnServer.ToString();
-                    Application.Current.Dispatcher.Invoke((Action)delegate
-                    {
-                    });
-                    if (deserializeCurrentHashVersion == null || FilesOnServer == 0)
+                    if (filesCurrentHashVersion == null || FilesOnServer == 0)
                     {
                         throw new ArgumentException("При проверке обновления произошла ошибка на сервере. \n\nПопробуйте позже.");
                     }
 
-                    var hashServerJson = deserializeCurrentHashVersion;
-                    int filesHashServer = fileCountCurrentServerHash;
                     if (!File.Exists(LauncherHashPath))
                     {
                         File.Create(LauncherHashPath).Close();
                     }
-                        var localServerHash = File.ReadAllText(LauncherHashPath);
-                        dynamic localHashJson = JsonConvert.DeserializeObject<FileHash>(localServerHash); // Считываем локальный deserializeContent               
-                        JObject localJsonObject = JObject.Parse(localServerHash); // Перемещаем данные в JObject
+                        var fileLocalHashContent = File.ReadAllText(LauncherHashPath);
+                        JObject localJsonObject = JObject.Parse(fileLocalHashContent); // Перемещаем данные в JObject
                         var localFileHashes = localJsonObject["FileHashes"].ToObject<List<FileHash>>(); // Получаем JObject в нужный нам список
                         int fileCountHashLocal = (int)localJsonObject["NumFiles"] - 2; // Берём количество локальных файлов за вычетом updater/ файлов
-                        localHashJson = localFileHashes; // Добавляем лист с файлами в список объекта
                         FilesLocal = fileCountHashLocal; // Количество локвальных файлов
                         FilesMissed = FilesOnServer - FilesLocal;
                         // Обновить всё
@@ -268,11 +235,11 @@ namespace Updater
                         NeedToDownloadGame = false;
                         List<string> localHashesList = new List<string>();
                         List<FileHash> serverHashesList = new List<FileHash>();
-                        foreach (var item in localHashJson)
+                        foreach (var item in localFileHashes)
                         {
                             localHashesList.Add(item.Hash);
                         }
-                        foreach (var item in hashServerJson)
+                        foreach (var item in filesCurrentHashVersion)
                         {
                             serverHashesList.Add(item);
                         }
@@ -310,10 +277,7 @@ namespace Updater
                         {FilesIsOk = 0;}
                         else { FilesIsOk -= 2; }
                     //END TEMP
-                        Application.Current.Dispatcher.Invoke((Action)delegate
-                        {
-                        });
-                        ConstructDownload(); // Метод для скачивания файлов new
+                        ConstructDownload(); // Метод для скачивания файлов
                 
                     
                 }
@@ -326,7 +290,6 @@ namespace Updater
         }
         #endregion
         #region Download/Update
-        //DOWNLOAD GAME ASYNC//
         private async void ConstructDownload()
         {
             try
@@ -350,7 +313,7 @@ namespace Updater
                         string myDirectory = Path.GetDirectoryName(realFilePath);
                         Directory.CreateDirectory(myDirectory);
                         InDownload = true;
-                        await downloadFile(new Uri(Path.Combine(GameUrl, downloadPath)).ToString(), realFilePath, false);
+                        await downloadFile(new Uri(Path.Combine(LauncherUrl, downloadPath)).ToString(), realFilePath, false);
                         if (!FileIsDownloaded)
                         {
                             break;
@@ -502,14 +465,14 @@ namespace Updater
                             dLength += bufferReader;
                             cLength += bufferReader;
                             
-                            bytesInCurrent = double.Parse(dLength.ToString());
-                            totalBytesCurrent = double.Parse(fLength.ToString());
+                            bytesInCurrent = dLength;
+                            totalBytesCurrent = fLength;
                             percentageCurrent = (bytesInCurrent / totalBytesCurrent) * 100;
                             bytesInTotal += bytesInCurrent;
                             percentageTotal = (bytesInTotal / FilesTotalLengthDouble) * 100;
                             this.Dispatcher.Invoke(() => //UI ops
                             {
-                                CurrentProcessBar.Value = int.Parse(Math.Truncate(percentageTotal).ToString()); // Передаём в ProgressBar число (-Anime-style)  
+                                CurrentProcessBar.Value = Math.Truncate(percentageTotal); // Передаём в ProgressBar число
                                 labelProgressBytes.Content = SizeSuffix(bytesInTotal, 1) + " / " + SizeSuffix(FilesTotalLengthDouble, 1); // Передаём в лабель количество скачанных байт
                             });
                             System.Threading.Thread.Sleep(0);
@@ -593,11 +556,11 @@ namespace Updater
             GC.SuppressFinalize(this);
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e) //Кнопка запуска игры
+        private void Button_Click(object sender, RoutedEventArgs e) //Кнопка запуска лаунчера
         {
             Process process = new Process();
             process.StartInfo.FileName = LauncherExePath;
-            process.StartInfo.WorkingDirectory = LauncherPath;  // new  
+            process.StartInfo.WorkingDirectory = LauncherPath;
             process.Start();
             Environment.Exit(0);
         }
